@@ -10,20 +10,14 @@ using Library.DataProxy;
 using ALNEVIO.RSProduction.Framework.Scripting;
 using ALNEVIO.RSProduction.Framework.Data;
 using ALNEVIO.RSProduction.Framework.Data.Model;
-using Library.Common.Server.Data;
 using DataRepositoryShared.Data;
 using Library.Data.Definition;
-using DataRepositoryShared.Syncronization;
 using DataRepositoryShared;
-using DataRepositoryShared.Logging;
 
 using ALNEVIO.RSProduction.Framework;
-using ALNEVIO.RSProduction.Framework.UI;
-using ALNEVIO.RSProduction.Framework.UI.Data;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
-using Library.Data.Exceptions;
 using Library.DataProxy.Helpers;
-using Microsoft.Practices.Unity;
+using Unity;
 
 
 
@@ -42,8 +36,8 @@ namespace Component
 
         /// <summary>
         /// Rebuilt on every call to GenerateSettingsEntities, so any ImportAsNewDataType or field
-        /// overrides set by InitializeDefinitions are lost and must be applied again after each
-        /// regeneration.
+        /// overrides set by InitializeDefinitions are lost until they are applied again;
+        /// GetConfiguration() applies the ones stored in the data model.
         /// </summary>
         public List<IntegrationEntityDefinition> EntityDefinitions = new List<IntegrationEntityDefinition>();
 
@@ -90,7 +84,7 @@ namespace Component
         public List<IntegrationEntityMapping> GetConfiguration()
         {
             // Reads the four integration configuration types from the data model with the flag set
-            // to true, then builds the mapping tree from them.
+            // to true, applies the stored definition overrides, then builds the mapping tree.
             var module = SystemManager.Container.Resolve<IDataModel>();
             var model = new List<RSEntity>();
 
@@ -100,6 +94,7 @@ namespace Component
             model.AddRange(converter.UnBoxItemsToList(module.GetItems(IntegrationTypes.IntegrationFieldDefinition, true)));
             model.AddRange(converter.UnBoxItemsToList(module.GetItems(IntegrationTypes.IntegrationFieldMapping, true)));
 
+            InitializeDefinitions(model);
             return GetConfiguration(model);
         }
 
@@ -881,17 +876,19 @@ namespace Component
 
                                 foreach (var fieldMapping in otherFields)
                                 {
-                                    FieldData fieldInfo = group.g.Where(x => x.FieldDefinitionId == fieldMapping.ID).FirstOrDefault();
-                                    if (fieldInfo == null)
-                                    {
-                                        // A field missing from the change set is taken from the
-                                        // stored entity. This throws when the entity or the field
-                                        // is absent, and that field is then skipped.
-                                        fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldMapping.ID).FirstOrDefault().DataValue };
-                                    }
-
                                     try
                                     {
+                                        // Field records are written under the id that GetDefinitions gives.
+                                        Guid fieldId = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID);
+                                        FieldData fieldInfo = group.g.Where(x => x.FieldDefinitionId == fieldId).FirstOrDefault();
+                                        if (fieldInfo == null)
+                                        {
+                                            // A field missing from the change set is taken from the
+                                            // stored entity. This throws when the entity or the field
+                                            // is absent, and that field is then skipped.
+                                            fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldId).FirstOrDefault().DataValue };
+                                        }
+
                                         string fieldNameTarget = fieldMapping.Name;
 
                                         if (fieldMapping.FieldType == FieldTypes.ValueField || fieldMapping.FieldType == FieldTypes.CaptionField)
