@@ -42,12 +42,12 @@ namespace Tests
             return connector;
         }
 
-        static string Console(Action action)
+        static string ConsoleOutput(Action action)
         {
             var output = new StringWriter();
-            var before = System.Console.Out;
-            System.Console.SetOut(output);
-            try { action(); } finally { System.Console.SetOut(before); }
+            var before = Console.Out;
+            Console.SetOut(output);
+            try { action(); } finally { Console.SetOut(before); }
             return output.ToString();
         }
 
@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void TheExampleRunsEveryJob()
         {
-            var output = Console(Program.Main);
+            var output = ConsoleOutput(Program.Main);
             Assert.Contains("GetDefinitions: EntityDefinition Department, FieldDefinition Name", output);
             Assert.Contains("GetChangedDataItems: 2 new entities, 3 fields", output);
             Assert.Contains("\"Alice Jones\"", output);
@@ -115,9 +115,9 @@ namespace Tests
             Assert.True(fields["Note"].IsReference && fields["Note"].ManyReference && fields["Note"].ManyReferenceEndPoint);
 
             system.DataModel.Store(Host.Record(IntegrationTypes.IntegrationEntityDefinition, DataTypeConverter.GetGuid(typeof(Department)), new Dictionary<Guid, object> { { Host.AllowAsNewDataType, "yes" } }));
-            var other = Start(system);
-            other.InitializeDefinitions(Host.Definitions(system));
-            Assert.Empty(other.GetDefinitions());
+            connector.GetAllDataItems();
+            connector.InitializeDefinitions(Host.Definitions(system));
+            Assert.Empty(connector.GetDefinitions());
         }
 
         [Fact]
@@ -164,7 +164,7 @@ namespace Tests
             system.DataModel.Store(Host.FieldMapping(mapping, Host.FieldId(connector, typeof(Person), "DepartmentId"), Host.EmployeeDepartment, false));
 
             List<BaseData> data = null;
-            Assert.Contains("[Error]", Console(() => data = connector.GetAllData(new List<RSEntity>())));
+            Assert.Contains("[Error]", ConsoleOutput(() => data = connector.GetAllData(new List<RSEntity>())));
             var field = Assert.Single(data.OfType<FieldData>(), x => x.EntityId == alice.Id);
             Assert.Equal(Host.EmployeeDepartment, field.FieldDefinitionId);
         }
