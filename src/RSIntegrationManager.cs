@@ -50,6 +50,12 @@ namespace Component
         /// </summary>
         public Dictionary<Guid, Object> TranslatedIDs { get { return _translatedIDs; } set { _translatedIDs = value; } }
         Dictionary<Guid, Object> _translatedIDs = new Dictionary<Guid, Object>();
+
+        /// <summary>
+        /// Field records of the current SaveDataItems call that an error kept from being written
+        /// back; their ChangeGuids are left out of its answer.
+        /// </summary>
+        List<BaseData> UnsavedData = new List<BaseData>();
         #endregion
 
 
@@ -287,7 +293,13 @@ namespace Component
                                                     var json = _serializer.SerializeObject(item.GetType().GetProperty(f.Name).GetValue(item, null));
                                                     field.DataValue = json;
                                                 }
-                                                catch { }
+                                                catch (Exception ex)
+                                                {
+                                                    // No record rather than one with no value,
+                                                    // which would read as a cleared field.
+                                                    this._log.UnhandledException(ex, ComponentCaption);
+                                                    continue;
+                                                }
                                             }
                                             else // if reference
                                             {
@@ -443,7 +455,7 @@ namespace Component
                                             catch (Exception ex)
                                             {
                                                 this._log.UnhandledException(ex, ComponentCaption);
-
+                                                continue;
                                             }
                                         }
 
@@ -468,9 +480,9 @@ namespace Component
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    this._log.UnhandledException(ex, ComponentCaption);
                 }
             }
         }
@@ -823,6 +835,7 @@ namespace Component
 
         public List<Guid> SaveDataItems(List<Library.Data.BaseData> Data)
         {
+            UnsavedData.Clear();
             if (Data.Count > 0)
             {
                 var EntityMappings = GetConfiguration();
@@ -831,8 +844,8 @@ namespace Component
             }
 
             // Returns the ChangeGuid of every input record, including records that matched no
-            // mapping.
-            return (Data.Select(x => x.ChangeGuid)).ToList();
+            // mapping, except the field records that an error kept from being written back.
+            return (Data.Except(UnsavedData).Select(x => x.ChangeGuid)).ToList();
         }
 
         /// <summary>
@@ -867,7 +880,9 @@ namespace Component
                             try
                             {
                                 string fieldName = IdDefinition.Name;
-                                newInstance.GetType().GetProperty(fieldName).SetValue(newInstance, group.Id, null);
+                                // The raw id read on import, where there is one, so that an id
+                                // that is not a Guid is set back as it was.
+                                newInstance.GetType().GetProperty(fieldName).SetValue(newInstance, TranslatedIDs.ContainsKey(group.Id) ? TranslatedIDs[group.Id] : group.Id, null);
 
                                 var rsItem = module.GetItem(group.Id);
                                 RSEntity existingRSEntity = null;
@@ -886,7 +901,7 @@ namespace Component
                                             // A field missing from the change set is taken from the
                                             // stored entity. This throws when the entity or the field
                                             // is absent, and that field is then skipped.
-                                            fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldId).FirstOrDefault().DataValue };
+                                            fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldId).FirstOrDefault().DataValue, DataType = fieldMapping.ConvertToDataType };
                                         }
 
                                         string fieldNameTarget = fieldMapping.Name;
@@ -894,8 +909,6 @@ namespace Component
                                         if (fieldMapping.FieldType == FieldTypes.ValueField || fieldMapping.FieldType == FieldTypes.CaptionField)
                                         {
 
-                                            // No DataType is set on the fallback record created
-                                            // above.
                                             var value = SerializeHelper.DeserializeObject(fieldInfo.DataType, (string)fieldInfo.DataValue);
                                             newInstance.GetType().GetProperty(fieldNameTarget).SetValue(newInstance, value, null);
 
@@ -940,13 +953,17 @@ namespace Component
                                     }
                                     catch
                                     {
-
+                                        UnsavedData.AddRange(group.g.Where(x => x.FieldDefinitionId == DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID)));
                                     }
                                 }
 
                                 instancesToSave.Add(newInstance);
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                UnsavedData.AddRange(group.g);
+                                this._log.UnhandledException(ex, ComponentCaption);
+                            }
                         }
                     }
                 }
@@ -995,7 +1012,7 @@ namespace Component
                                 if (IdDefinition.ExportScript == null || IdDefinition.ExportScript == "")
                                 {
                                     string fieldName = IdDefinition.FieldDefinition.Name;
-                                    newInstance.GetType().GetProperty(fieldName).SetValue(newInstance, group.Id, null);
+                                    newInstance.GetType().GetProperty(fieldName).SetValue(newInstance, TranslatedIDs.ContainsKey(group.Id) ? TranslatedIDs[group.Id] : group.Id, null);
                                 }
                                 else
                                 {
@@ -1049,12 +1066,19 @@ namespace Component
 
 
                                     }
-                                    catch { }
+                                    catch
+                                    {
+                                        UnsavedData.AddRange(group.g.Where(x => x.FieldDefinitionId == fieldMapping.MappedFieldGuid));
+                                    }
                                 }
 
                                 instancesToSave.Add(newInstance);
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                UnsavedData.AddRange(group.g);
+                                this._log.UnhandledException(ex, ComponentCaption);
+                            }
                         }
                     }
                 }

@@ -153,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AnImportScriptThatRaisesIsLoggedAndTheOtherFieldsComeThrough()
+        public void AnImportOrFilterScriptThatRaisesIsLoggedAndTheOtherFieldsComeThrough()
         {
             alice.DepartmentId = sales.Id;
             var connector = Start(system, alice);
@@ -167,6 +167,9 @@ namespace Tests
             Assert.Contains("[Error]", ConsoleOutput(() => data = connector.GetAllData(new List<RSEntity>())));
             var field = Assert.Single(data.OfType<FieldData>(), x => x.EntityId == alice.Id);
             Assert.Equal(Host.EmployeeDepartment, field.FieldDefinitionId);
+
+            system.DataModel.Store(Host.EntityMapping(mapping, typeof(Person), Host.Employee, "items.no_such_method()"));
+            Assert.Contains("[Error]", ConsoleOutput(() => connector.GetAllData(new List<RSEntity>())));
         }
 
         [Fact]
@@ -204,6 +207,26 @@ namespace Tests
         }
 
         [Fact]
+        public void SaveDataItemsWritesBackARecordWithAStringIdAndAnswersOnlyForTheFieldsItWrote()
+        {
+            var connector = Start(system, alice, new Person { Id = Guid.NewGuid(), Name = "bob" });
+            var mapping = Guid.NewGuid();
+            system.DataModel.Store(Host.EntityMapping(mapping, typeof(Person), Host.Employee, ""));
+            system.DataModel.Store(Host.FieldMapping(mapping, Host.FieldId(connector, typeof(Person), "Name"), Guid.Empty, true));
+            system.DataModel.Store(Host.FieldMapping(mapping, Host.FieldId(connector, typeof(Person), "DepartmentId"), Host.EmployeeDepartment, false, "", "item.DepartmentId = value[0]"));
+            var ids = connector.GetAllData(new List<RSEntity>()).OfType<EntityData>().Where(x => x.EntityTypeId == Host.Employee).Select(x => x.Id).ToList();
+            var edits = new List<BaseData>
+            {
+                new FieldData { EntityTypeId = Host.Employee, EntityId = ids[0], FieldDefinitionId = Host.EmployeeDepartment, DataValue = new List<Guid> { sales.Id }, ChangeGuid = Guid.NewGuid() },
+                new FieldData { EntityTypeId = Host.Employee, EntityId = ids[1], FieldDefinitionId = Host.EmployeeDepartment, DataValue = new List<Guid>(), ChangeGuid = Guid.NewGuid() } // the export script raises on an empty list
+            };
+
+            Assert.Equal(new[] { edits[0].ChangeGuid }, connector.SaveDataItems(edits));
+            Assert.Equal(new[] { "alice smith", "bob" }, connector.Saved.Cast<Person>().Select(x => x.Name));
+            Assert.Equal(sales.Id, ((Person)connector.Saved[0]).DepartmentId);
+        }
+
+        [Fact]
         public void GetAllDataImportsAFlaggedTypeDirectly()
         {
             var connector = StartWithUserRecords();
@@ -220,19 +243,22 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveDataItemsWritesAnEditedDirectRecordBackAndSkipsAFieldThatIsNotExported()
+        public void SaveDataItemsWritesAnEditedAndANewDirectRecordBack()
         {
             var connector = StartWithUserRecords();
             system.DataModel.Store(Host.FieldOverride(Host.FieldId(connector, typeof(Department), "Note"), FieldTypes.ValueField, Host.StringType));
+            system.DataModel.Store(Host.FieldOverride(Host.FieldId(connector, typeof(Department), "Floor"), FieldTypes.ValueField, DataTypeConverter.GetGuid(typeof(int))));
             system.DataModel.Store(connector.GetChangedDataItems(new List<RSEntity>()));
             var name = connector.GetDefinitions().OfType<FieldDefinition>().Single(x => x.Caption == "Name").Id;
 
-            connector.SaveDataItems(new List<BaseData> { new FieldData { EntityTypeId = DepartmentType, EntityId = sales.Id, FieldDefinitionId = name, DataValue = "\"Support\"" } });
-            var saved = (Department)Assert.Single(connector.Saved);
+            connector.SaveDataItems(new List<BaseData> {
+                new FieldData { EntityTypeId = DepartmentType, EntityId = sales.Id, FieldDefinitionId = name, DataValue = "\"Support\"" },
+                new FieldData { EntityTypeId = DepartmentType, EntityId = Guid.NewGuid(), FieldDefinitionId = name, DataValue = "\"Legal\"" } });
+            Assert.Equal(new[] { "Support", "Legal" }, connector.Saved.Cast<Department>().Select(x => x.Name));
+            var saved = (Department)connector.Saved[0];
             Assert.Equal(sales.Id, saved.Id);
-            Assert.Equal("Support", saved.Name);
             Assert.Equal("north wing", saved.Note); // stored, not in the change set
-            Assert.Equal(0, saved.Floor); // not exported
+            Assert.Equal(2, saved.Floor);
         }
     }
 }
