@@ -891,10 +891,10 @@ namespace Component
 
                                 foreach (var fieldMapping in otherFields)
                                 {
+                                    // Field records are written under the id that GetDefinitions gives.
+                                    Guid fieldId = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID);
                                     try
                                     {
-                                        // Field records are written under the id that GetDefinitions gives.
-                                        Guid fieldId = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID);
                                         FieldData fieldInfo = group.g.Where(x => x.FieldDefinitionId == fieldId).FirstOrDefault();
                                         if (fieldInfo == null)
                                         {
@@ -953,7 +953,7 @@ namespace Component
                                     }
                                     catch
                                     {
-                                        UnsavedData.AddRange(group.g.Where(x => x.FieldDefinitionId == DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID)));
+                                        UnsavedData.AddRange(group.g.Where(x => x.FieldDefinitionId == fieldId));
                                     }
                                 }
 
