@@ -238,7 +238,7 @@ namespace Component
                         // picked up.
                         var MappedObjects = objects.Where(x => x.GetType() == definition.EntityType).ToList();
                         // A type with no field of the id field type produces nothing.
-                        IntegrationFieldDefinition idFieldMapping = definition.FieldDefinitions.Where(x => x.FieldType == Guid.Parse("903f0e34-5a08-4e5d-b786-da7b0f64e347")).FirstOrDefault();
+                        IntegrationFieldDefinition idFieldMapping = definition.FieldDefinitions.Where(x => x.FieldType == FieldTypes.IDField).FirstOrDefault();
                         if (idFieldMapping != null)
                         {
                            
@@ -286,7 +286,7 @@ namespace Component
                                             // These two field types are written as serialized
                                             // values; every other field type goes down the
                                             // reference branch.
-                                            if (f.FieldType == Guid.Parse("f424c3e6-d462-4a5d-9708-b01e951f6298") || f.FieldType == Guid.Parse("d7435889-92c8-4699-a13d-4b20e7693479")) // if number or caption
+                                            if (f.FieldType == FieldTypes.ValueField || f.FieldType == FieldTypes.CaptionField) // if number or caption
                                             {
                                                 try
                                                 {
@@ -1126,7 +1126,7 @@ namespace Component
                 definition.Source = ComponentId;
                 returnList.Add(definition);
 
-                foreach (var fieldDefinition in entityDefinition.FieldDefinitions.Where(x => x.Exclude == false && x.FieldType != Guid.Empty && x.ConvertToDataType != Guid.Empty && x.FieldType != Guid.Parse("903f0e34-5a08-4e5d-b786-da7b0f64e347")))
+                foreach (var fieldDefinition in entityDefinition.FieldDefinitions.Where(x => x.Exclude == false && x.FieldType != Guid.Empty && x.ConvertToDataType != Guid.Empty && x.FieldType != FieldTypes.IDField))
                 {
                     returnList.Add(new FieldDefinition()
                     {
@@ -1136,12 +1136,12 @@ namespace Component
                         Id = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldDefinition.Name, fieldDefinition.ID),
                         EndPointId = DataTypeConverter.ConvertStringToGuidWithGuidType(DataTypeConverter.Reverse(fieldDefinition.Name + "EndPoint"), fieldDefinition.ConvertToDataType),
                         DataTypeId = fieldDefinition.ConvertToDataType,
-                        IsCaption = fieldDefinition.FieldType == Guid.Parse("d7435889-92c8-4699-a13d-4b20e7693479") ? true : false,
+                        IsCaption = fieldDefinition.FieldType == FieldTypes.CaptionField ? true : false,
                         AutoGenerateField = true,
                         Published = true,
-                        ManyReference = fieldDefinition.FieldType == Guid.Parse("38282afd-3f97-4c8b-8a0e-7125b496eccb") || fieldDefinition.FieldType == Guid.Parse("4ee0a8a5-78ff-45dc-b8db-966e71883531")  ? true : false,
-                        ManyReferenceEndPoint = fieldDefinition.FieldType == Guid.Parse("c6e96370-f356-45dd-8ae9-8a2713458960") || fieldDefinition.FieldType == Guid.Parse("38282afd-3f97-4c8b-8a0e-7125b496eccb") ? true : false,
-                        IsReference = fieldDefinition.FieldType == Guid.Parse("f424c3e6-d462-4a5d-9708-b01e951f6298") || fieldDefinition.FieldType == Guid.Parse("d7435889-92c8-4699-a13d-4b20e7693479") ? false : true,
+                        ManyReference = fieldDefinition.FieldType == FieldTypes.ManyToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToOneReference  ? true : false,
+                        ManyReferenceEndPoint = fieldDefinition.FieldType == FieldTypes.OneToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToManyReference ? true : false,
+                        IsReference = fieldDefinition.FieldType == FieldTypes.ValueField || fieldDefinition.FieldType == FieldTypes.CaptionField ? false : true,
                         AutoGenerateFieldEndPoint = true
                     });
                 }
