@@ -290,8 +290,7 @@ namespace Component
                                             {
                                                 try
                                                 {
-                                                    var json = _serializer.SerializeObject(item.GetType().GetProperty(f.Name).GetValue(item, null));
-                                                    field.DataValue = json;
+                                                    field.DataValue = _serializer.SerializeObject(item.GetType().GetProperty(f.Name).GetValue(item, null));
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -449,8 +448,7 @@ namespace Component
                                         {
                                             try
                                             {
-                                                var json = _serializer.SerializeObject(value);
-                                                field.DataValue = json;
+                                                field.DataValue = _serializer.SerializeObject(value);
                                             }
                                             catch (Exception ex)
                                             {
@@ -562,7 +560,7 @@ namespace Component
             foreach (var type in GetAllTypes())
             {
                 var definition = new IntegrationEntityDefinition();
-                definition.ID = DataTypeConverter.GetGuid(type); ;
+                definition.ID = DataTypeConverter.GetGuid(type);
                 definition.Name = type.Name;
                 definition.EntityType = type;
                 definition.FieldDefinitions = new List<IntegrationFieldDefinition>();
@@ -741,8 +739,7 @@ namespace Component
             foreach (char c in asciiString)
             {
 
-                int tmp = c;
-                hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", (int)c);
             }
             return hex;
         }
@@ -845,7 +842,7 @@ namespace Component
 
             // Returns the ChangeGuid of every input record, including records that matched no
             // mapping, except the field records that an error kept from being written back.
-            return (Data.Except(UnsavedData).Select(x => x.ChangeGuid)).ToList();
+            return Data.Except(UnsavedData).Select(x => x.ChangeGuid).ToList();
         }
 
         /// <summary>
@@ -855,7 +852,6 @@ namespace Component
         /// </summary>
         private void SaveDirectImportedData(List<BaseData> DataToSave, List<IntegrationEntityDefinition> EntityDefinitions)
         {
-            var SerializeHelper = new SerializeHelper();
             var module = SystemManager.Container.Resolve<IDataModel>();
             var converter = new DataConverter(module.EmptyTypes, new SerializeHelper());
 
@@ -909,7 +905,7 @@ namespace Component
                                         if (fieldMapping.FieldType == FieldTypes.ValueField || fieldMapping.FieldType == FieldTypes.CaptionField)
                                         {
 
-                                            var value = SerializeHelper.DeserializeObject(fieldInfo.DataType, (string)fieldInfo.DataValue);
+                                            var value = _serializer.DeserializeObject(fieldInfo.DataType, (string)fieldInfo.DataValue);
                                             newInstance.GetType().GetProperty(fieldNameTarget).SetValue(newInstance, value, null);
 
                                         }
@@ -946,7 +942,7 @@ namespace Component
                                             // List<Guid> property can be cleared.
                                             if (prop.PropertyType == typeof(List<Guid>))
                                             {
-                                                prop.SetValue(newInstance, (List<Guid>)fieldInfo.DataValue, null);
+                                                prop.SetValue(newInstance, fieldInfo.DataValue, null);
                                             }
 
                                         }
@@ -977,7 +973,6 @@ namespace Component
         /// </summary>
         private void SaveIntegrationData(List<BaseData> DataToSave, List<IntegrationEntityMapping> EntityMappings)
         {
-            var SerializeHelper = new SerializeHelper();
             var module = SystemManager.Container.Resolve<IDataModel>();
             var converter = new DataConverter(module.EmptyTypes, new SerializeHelper());
 
@@ -1054,7 +1049,7 @@ namespace Component
                                             {
                                                 // The stored value is deserialized with the column's
                                                 // data type.
-                                                var value = SerializeHelper.DeserializeObject(fieldInfo.DataType, ((object)fieldInfo.DataValue).ToString());
+                                                var value = _serializer.DeserializeObject(fieldInfo.DataType, fieldInfo.DataValue.ToString());
                                                 newInstance.GetType().GetProperty(fieldName).SetValue(newInstance, value, null);
                                             }
                                         }
@@ -1136,12 +1131,12 @@ namespace Component
                         Id = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldDefinition.Name, fieldDefinition.ID),
                         EndPointId = DataTypeConverter.ConvertStringToGuidWithGuidType(DataTypeConverter.Reverse(fieldDefinition.Name + "EndPoint"), fieldDefinition.ConvertToDataType),
                         DataTypeId = fieldDefinition.ConvertToDataType,
-                        IsCaption = fieldDefinition.FieldType == FieldTypes.CaptionField ? true : false,
+                        IsCaption = fieldDefinition.FieldType == FieldTypes.CaptionField,
                         AutoGenerateField = true,
                         Published = true,
-                        ManyReference = fieldDefinition.FieldType == FieldTypes.ManyToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToOneReference  ? true : false,
-                        ManyReferenceEndPoint = fieldDefinition.FieldType == FieldTypes.OneToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToManyReference ? true : false,
-                        IsReference = fieldDefinition.FieldType == FieldTypes.ValueField || fieldDefinition.FieldType == FieldTypes.CaptionField ? false : true,
+                        ManyReference = fieldDefinition.FieldType == FieldTypes.ManyToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToOneReference,
+                        ManyReferenceEndPoint = fieldDefinition.FieldType == FieldTypes.OneToManyReference || fieldDefinition.FieldType == FieldTypes.ManyToManyReference,
+                        IsReference = !(fieldDefinition.FieldType == FieldTypes.ValueField || fieldDefinition.FieldType == FieldTypes.CaptionField),
                         AutoGenerateFieldEndPoint = true
                     });
                 }
@@ -1248,7 +1243,7 @@ namespace Component
 
         public List<BaseData> GetAllDataItemsOfEntityType(List<Guid> entityTypeIDs, List<Guid> valueFieldDefinitionIDs, List<Guid> referenceFieldDefinitionIDs, List<Guid> remoteReferenceFieldDefinitions)
         {
-            return (new List<BaseData>());
+            return new List<BaseData>();
         }
 
         #endregion
