@@ -150,9 +150,9 @@ namespace Component
                 config.ImportScript = fieldMapping.FieldData.Values.Where(x => x.FieldDefinitionId == IntegrationTypes.IntegrationFieldMapping_ImportScript).Select(x => x.DataValue.ToString()).FirstOrDefault() ?? "";
                 config.MappedFieldGuid = fieldMapping.FieldData.Values.Where(x => x.FieldDefinitionId == IntegrationTypes.IntegrationFieldMapping_ConvertToField).Select(x => ((List<Guid>)x.DataValue).FirstOrDefault()).FirstOrDefault();
                 Guid fieldDefinitionGuid = fieldMapping.FieldData.Values.Where(x => x.FieldDefinitionId == IntegrationTypes.IntegrationFieldMapping_IntegrationFieldDefinition).Select(x => ((List<Guid>)x.DataValue).FirstOrDefault()).FirstOrDefault();
-                Guid fieldMappingGuid = fieldMapping.FieldData.Values.Where(x => x.FieldDefinitionId == IntegrationTypes.IntegrationFieldMapping_IntegrationEntityMapping).Select(x => ((List<Guid>)x.DataValue).FirstOrDefault()).FirstOrDefault();
+                Guid entityMappingGuid = fieldMapping.FieldData.Values.Where(x => x.FieldDefinitionId == IntegrationTypes.IntegrationFieldMapping_IntegrationEntityMapping).Select(x => ((List<Guid>)x.DataValue).FirstOrDefault()).FirstOrDefault();
 
-                IntegrationEntityMapping entityMapping = ReturnList.Where(x => x.ID == fieldMappingGuid).FirstOrDefault();
+                IntegrationEntityMapping entityMapping = ReturnList.Where(x => x.ID == entityMappingGuid).FirstOrDefault();
 
                 if (entityMapping != null)
                 {
@@ -200,7 +200,7 @@ namespace Component
             return moduleData;
         }
 
-        private List<BaseData> GetRecievingReferences(List<BaseData> objects)
+        private List<BaseData> GetReceivingReferences(List<BaseData> objects)
         {
             return new List<BaseData>();
         }
@@ -238,8 +238,8 @@ namespace Component
                         // picked up.
                         var MappedObjects = objects.Where(x => x.GetType() == definition.EntityType).ToList();
                         // A type with no field of the id field type produces nothing.
-                        IntegrationFieldDefinition idFieldMapping = definition.FieldDefinitions.Where(x => x.FieldType == FieldTypes.IDField).FirstOrDefault();
-                        if (idFieldMapping != null)
+                        IntegrationFieldDefinition idFieldDefinition = definition.FieldDefinitions.Where(x => x.FieldType == FieldTypes.IDField).FirstOrDefault();
+                        if (idFieldDefinition != null)
                         {
                            
 
@@ -250,7 +250,7 @@ namespace Component
                                     var e = new EntityData();
                                     e.EntityTypeId = DataTypeConverter.ConvertStringToGuidWithGuidType(definition.Name, definition.ID);
 
-                                    var fieldName = idFieldMapping.Name;
+                                    var fieldName = idFieldDefinition.Name;
                                     // A null id value throws here, and the catch below skips that
                                     // object.
                                     var EntityId = item.GetType().GetProperty(fieldName).GetValue(item, null);
@@ -269,10 +269,10 @@ namespace Component
                                     // and not excluded, are exported.
                                     IEnumerable<IntegrationFieldDefinition> otherFields = definition.FieldDefinitions.Where(x => x.FieldType != Guid.Empty && x.Exclude == false && x.ConvertToDataType != Guid.Empty);
 
-                                    List<IntegrationFieldDefinition> idFields2 = new List<IntegrationFieldDefinition>();
-                                    idFields2.Add(idFieldMapping);
+                                    List<IntegrationFieldDefinition> idFields = new List<IntegrationFieldDefinition>();
+                                    idFields.Add(idFieldDefinition);
 
-                                    List<IntegrationFieldDefinition> ListToExport = otherFields.Except(idFields2).ToList(); // fields without id
+                                    List<IntegrationFieldDefinition> ListToExport = otherFields.Except(idFields).ToList(); // fields without id
 
                                     foreach (var f in ListToExport)
                                     {
@@ -413,12 +413,12 @@ namespace Component
                                         field.FieldDefinitionId = fieldMapping.MappedFieldGuid;
                                         field.EntityTypeId = e.EntityTypeId;
 
-                                        var fieldName2 = fieldMapping.FieldDefinition.Name;
+                                        var propertyName = fieldMapping.FieldDefinition.Name;
 
                                         // The property is read before any script runs, so a
                                         // missing property throws here even when an import script
                                         // would replace the value.
-                                        var value = item.GetType().GetProperty(fieldName2).GetValue(item, null);
+                                        var value = item.GetType().GetProperty(propertyName).GetValue(item, null);
 
                                         if (fieldMapping.ImportScript != null && fieldMapping.ImportScript != "")
                                         {
@@ -802,17 +802,17 @@ namespace Component
 
                 // Counts of Ids that repeat. changedEntityData is already deduplicated by Id, so
                 // this list is empty.
-                var dublicateEntitesToRemove = changedEntityData.OfType<EntityData>().GroupBy(c => c.Id).Select(g => g.Count()).Where(x => x > 1).ToList();
+                var duplicateEntitiesToRemove = changedEntityData.OfType<EntityData>().GroupBy(c => c.Id).Select(g => g.Count()).Where(x => x > 1).ToList();
 
-                var dublicateFieldsToRemove = DataFieldsWithChanges.GroupBy(c => c.FieldDefinitionId).Select(g => g.FirstOrDefault()).ToList();
+                var duplicateFieldsToRemove = DataFieldsWithChanges.GroupBy(c => c.FieldDefinitionId).Select(g => g.FirstOrDefault()).ToList();
 
-                var fieldNames = dublicateFieldsToRemove.Join(metadef, c => c.FieldDefinitionId, d => d.Key, (c, d) => d.Value.Caption).ToList();
+                var fieldNames = duplicateFieldsToRemove.Join(metadef, c => c.FieldDefinitionId, d => d.Key, (c, d) => d.Value.Caption).ToList();
 
                 WriteLog(string.Join("'",fieldNames));
 
-                if (dublicateEntitesToRemove.Count > 0)
+                if (duplicateEntitiesToRemove.Count > 0)
                 {
-                    _log.Information("Antal dubletter = " + dublicateEntitesToRemove.Count.ToString(), this.ComponentCaption);
+                    _log.Information("Antal dubletter = " + duplicateEntitiesToRemove.Count.ToString(), this.ComponentCaption);
                 }
             }
             
@@ -885,10 +885,10 @@ namespace Component
                                 if (rsItem != null)
                                     existingRSEntity = converter.UnBoxRSItem(rsItem);
 
-                                foreach (var fieldMapping in otherFields)
+                                foreach (var fieldDefinition in otherFields)
                                 {
                                     // Field records are written under the id that GetDefinitions gives.
-                                    Guid fieldId = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldMapping.Name, fieldMapping.ID);
+                                    Guid fieldId = DataTypeConverter.ConvertStringToGuidWithGuidType(fieldDefinition.Name, fieldDefinition.ID);
                                     try
                                     {
                                         FieldData fieldInfo = group.g.Where(x => x.FieldDefinitionId == fieldId).FirstOrDefault();
@@ -897,19 +897,19 @@ namespace Component
                                             // A field missing from the change set is taken from the
                                             // stored entity. This throws when the entity or the field
                                             // is absent, and that field is then skipped.
-                                            fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldId).FirstOrDefault().DataValue, DataType = fieldMapping.ConvertToDataType };
+                                            fieldInfo = new FieldData() { DataValue = existingRSEntity.FieldData.Values.Where(y => y.FieldDefinitionId == fieldId).FirstOrDefault().DataValue, DataType = fieldDefinition.ConvertToDataType };
                                         }
 
-                                        string fieldNameTarget = fieldMapping.Name;
+                                        string fieldNameTarget = fieldDefinition.Name;
 
-                                        if (fieldMapping.FieldType == FieldTypes.ValueField || fieldMapping.FieldType == FieldTypes.CaptionField)
+                                        if (fieldDefinition.FieldType == FieldTypes.ValueField || fieldDefinition.FieldType == FieldTypes.CaptionField)
                                         {
 
                                             var value = _serializer.DeserializeObject(fieldInfo.DataType, (string)fieldInfo.DataValue);
                                             newInstance.GetType().GetProperty(fieldNameTarget).SetValue(newInstance, value, null);
 
                                         }
-                                        else if (fieldMapping.FieldType == FieldTypes.OneToManyReference || fieldMapping.FieldType == FieldTypes.OneToOneReference)
+                                        else if (fieldDefinition.FieldType == FieldTypes.OneToManyReference || fieldDefinition.FieldType == FieldTypes.OneToOneReference)
                                         {
                                             PropertyInfo prop = newInstance.GetType().GetProperty(fieldNameTarget);
 
@@ -926,7 +926,7 @@ namespace Component
                                                 }
                                             }
                                         }
-                                        else if (fieldMapping.FieldType == FieldTypes.ManyToOneReference || fieldMapping.FieldType == FieldTypes.ManyToManyReference)
+                                        else if (fieldDefinition.FieldType == FieldTypes.ManyToOneReference || fieldDefinition.FieldType == FieldTypes.ManyToManyReference)
                                         {
                                             PropertyInfo prop = newInstance.GetType().GetProperty(fieldNameTarget);
 
@@ -1207,9 +1207,9 @@ namespace Component
                                         {
                                             try
                                             {
-                                                var ValueField = rsField.FieldData.Values.Where(x => x.FieldDefinitionId == Guid.Parse("10eb1b7b-77c6-4b57-9afe-f340bf96b05a")).FirstOrDefault(); // convert to type
-                                                if (ValueField != null)
-                                                    field.ConvertToDataType = ((List<Guid>)ValueField.DataValue).FirstOrDefault();
+                                                var ConvertToTypeField = rsField.FieldData.Values.Where(x => x.FieldDefinitionId == Guid.Parse("10eb1b7b-77c6-4b57-9afe-f340bf96b05a")).FirstOrDefault(); // convert to type
+                                                if (ConvertToTypeField != null)
+                                                    field.ConvertToDataType = ((List<Guid>)ConvertToTypeField.DataValue).FirstOrDefault();
 
                                                 var FieldTypeField = rsField.FieldData.Values.Where(x => x.FieldDefinitionId == Guid.Parse("8539c1b4-d2bf-44f8-a0f7-bae47697eeb7")).FirstOrDefault(); // FieldType/propertytype
 
@@ -1248,7 +1248,7 @@ namespace Component
 
         #endregion
 
-        #region die
+        #region Outside types
         public abstract List<object> GetAllItemsOfType(List<Guid> TypeGuids);
         public abstract List<Type> GetAllTypes();
 
